@@ -526,9 +526,9 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
-        // UTF-8 output keeps accented text intact when the command-line path writes to the
-        // console.
-        Console.OutputEncoding = System.Text.Encoding.UTF8;
+        // UTF-8 output without a byte-order mark keeps accented text intact when the command-line
+        // path writes to the console.
+        Console.OutputEncoding = new System.Text.UTF8Encoding(false);
 
         // Any argument selects the command-line runner and its exit code; no window is created.
         if (args.Length > 0)

@@ -4,6 +4,11 @@ using System.IO;
 
 internal static partial class AccessDatabaseWriter
 {
+    private const string CreateViewSql =
+        "CREATE VIEW vw_SaldosMensuales AS " +
+        "SELECT CuentaId,CodigoCuentaA3Raw,CodigoCuenta,Descripcion,DebeInicial,HaberInicial,SaldoInicial,Mes,MesNombre,DebeMes,HaberMes,SaldoMes,SaldoAcumulado " +
+        "FROM SaldosMensuales";
+
     public static void RebuildForms(string databasePath)
     {
         UpdateExistingAccessForms(databasePath);
@@ -36,11 +41,7 @@ internal static partial class AccessDatabaseWriter
 
             // The view is rebuilt after the columns are added so it can select the three new
             // opening columns.
-            const string createViewSql =
-                "CREATE VIEW vw_SaldosMensuales AS " +
-                "SELECT CuentaId,CodigoCuentaA3Raw,CodigoCuenta,Descripcion,DebeInicial,HaberInicial,SaldoInicial,Mes,MesNombre,DebeMes,HaberMes,SaldoMes,SaldoAcumulado " +
-                "FROM SaldosMensuales";
-            using var cmd = new OleDbCommand(createViewSql, conn);
+            using var cmd = new OleDbCommand(CreateViewSql, conn);
             cmd.ExecuteNonQuery();
             conn.Close();
         }

@@ -7,7 +7,7 @@ public sealed class A3AnnualPackageBuilder
 {
     public A3AnnualPackage Build(string dataDirectory, string company, int exercise)
     {
-        var query = new A3MovementQuery(dataDirectory, company, exercise, DateFrom: new DateTime(exercise, 1, 1), DateTo: new DateTime(exercise, 12, 31));
+        var query = new A3MovementQuery(dataDirectory, company, exercise, null, new DateTime(exercise, 1, 1), new DateTime(exercise, 12, 31));
         var extraction = new A3MovementReader().Read(query);
         var used = extraction.Movements.Select(m => m.StoredAccount).ToHashSet(StringComparer.Ordinal);
         var accounts = new A3AccountCatalogReader().Read(dataDirectory, company, exercise, used, out var digits, out var catalogDiagnostics);

@@ -37,3 +37,21 @@ public sealed record A3AnnualLine(
     bool Reconciled,
     string SourceFile
 );
+
+/// <summary>
+/// One account of the yearly package: the 12-digit stored code and its display code cut to the
+/// detected account digits. The opening balance is debit less credit.
+/// </summary>
+public sealed record A3AccountRecord(
+    string RawCode,
+    string Code,
+    string Description,
+    int AccountDigits,
+    bool AllowsPosting,
+    bool UsedInEntries,
+    decimal InitialDebit,
+    decimal InitialCredit
+)
+{
+    public decimal InitialBalance => InitialDebit - InitialCredit;
+}

@@ -42,3 +42,19 @@ public sealed record ContaImportResult(
     string EntryBackupTable,
     string LineBackupTable,
     long IntegrationBatchId);
+
+/// <summary>
+/// A company of the accounting database; the combo box shows its code and name.
+/// </summary>
+public sealed record ContaCompany(int Id, string Code, string Name)
+{
+    public override string ToString() => Code + " · " + Name;
+}
+
+/// <summary>
+/// A fiscal year of one company; the combo box shows the year and its status.
+/// </summary>
+public sealed record ContaFiscalYear(int Id, int CompanyId, int Year, string Status)
+{
+    public override string ToString() => $"{Year} ({Status})";
+}

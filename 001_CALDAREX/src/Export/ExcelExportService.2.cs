@@ -1,6 +1,3 @@
-using CALDAREX.Data;
-using CALDAREX.Domain;
-
 namespace CALDAREX.Export;
 
 public sealed partial class ExcelExportService

@@ -22,7 +22,7 @@ public sealed partial class ExcelExportService
         }).ToArray();
 
         WriteTable(sheet,
-            ["Fecha", "Asiento", "Referencia A3", "Id de origen", "Concepto", "Documento", "Debe", "Haber", "Cuadrado", "Tipo de incidencia"],
+            new[] { "Fecha", "Asiento", "Referencia A3", "Id de origen", "Concepto", "Documento", "Debe", "Haber", "Cuadrado", "Tipo de incidencia" },
             rows);
 
         sheet.Columns[1].NumberFormatLocal = "dd/mm/aaaa";
@@ -50,7 +50,7 @@ public sealed partial class ExcelExportService
         })).ToArray();
 
         WriteTable(sheet,
-            ["Fecha", "Asiento", "Línea", "Referencia A3", "Cuenta", "Descripción", "Documento", "Debe", "Haber", "Contrapartida A3", "Fichero"],
+            new[] { "Fecha", "Asiento", "Línea", "Referencia A3", "Cuenta", "Descripción", "Documento", "Debe", "Haber", "Contrapartida A3", "Fichero" },
             rows);
 
         sheet.Columns[1].NumberFormatLocal = "dd/mm/aaaa";

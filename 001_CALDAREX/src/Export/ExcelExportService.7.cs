@@ -46,4 +46,11 @@ public sealed partial class ExcelExportService
         Release(end);
         Release(start);
     }
+
+    /// <summary>
+    /// Same text and release rules as the movement extract.
+    /// </summary>
+    private static string Text(string value) => MovementExcelExportService.Text(value);
+
+    private static void Release(object? value) => MovementExcelExportService.Release(value);
 }

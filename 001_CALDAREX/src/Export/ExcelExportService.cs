@@ -1,6 +1,4 @@
 using System.Runtime.InteropServices;
-using CALDAREX.Data;
-using CALDAREX.Security;
 
 namespace CALDAREX.Export;
 

@@ -296,10 +296,10 @@ public sealed class MovementExcelExportService
     /// A leading apostrophe makes Excel store the value as text, so codes such as account numbers
     /// are not converted to numbers. Null or empty values stay as empty cells.
     /// </summary>
-    private static string Text(string value) =>
+    internal static string Text(string value) =>
         string.IsNullOrEmpty(value) ? string.Empty : "'" + value;
 
-    private static void Release(object? value)
+    internal static void Release(object? value)
     {
         // Null values and non-COM objects are ignored, so every variable can be released whatever
         // stage failed.
