@@ -260,18 +260,25 @@ public sealed class ContaSqlExportService
         }
     }
 
+    /// <summary>
+    /// A connection that cannot be made reports the client's own innermost message, which the
+    /// wizard shows.
+    /// </summary>
     private static async Task<SqlConnection> OpenAsync(ContaConnectionSettings settings, CancellationToken cancellationToken)
     {
-        var connection = settings.CreateConnection();
+        SqlConnection? connection = null;
         try
         {
+            connection = settings.CreateConnection();
             await connection.OpenAsync(cancellationToken);
             return connection;
         }
-        catch
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            connection.Dispose();
-            throw;
+            connection?.Dispose();
+            throw new InvalidOperationException(
+                $"No se pudo conectar con Contabilidad ({settings.Server}, {settings.Database}): {exception.GetBaseException().Message}",
+                exception);
         }
     }
 
