@@ -1,5 +1,4 @@
 using System.Data.OleDb;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using CALDAREX.AccessWriter;

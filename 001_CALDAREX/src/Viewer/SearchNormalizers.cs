@@ -16,7 +16,7 @@ public static class TextSearchNormalizer
             return string.Empty;
         }
 
-        var builder = new StringBuilder(text.Length);
+        var builder = new StringBuilder(text!.Length);
         var pendingSpace = false;
         // Decomposing splits an accented letter into the letter and its mark, and the mark is
         // dropped: Ñ becomes N.
@@ -61,7 +61,7 @@ public static class AccountCodeNormalizer
             return new AccountCodeFilter(string.Empty, false);
         }
 
-        var parts = text.Trim().Split('.');
+        var parts = text!.Trim().Split('.');
         var digits = string.Concat(parts);
         if (parts.Length > 2 || digits.Length == 0 || digits.Length > accountDigits || !digits.All(char.IsAsciiDigit))
         {
