@@ -165,7 +165,24 @@ public sealed class ExportWizardForm : Form
         _excel.CheckedChanged += (_, _) => ToggleDestination();
         _browseAccess.Click += (_, _) => BrowseAccess();
         _windowsAuthentication.CheckedChanged += (_, _) => ToggleSqlCredentials();
-        _loadSql.Click += async (_, _) => await LoadSqlCatalogAsync();
+        // Like NextAsync, the handler catches what the connection throws, because an exception that
+        // leaves an async event handler reaches the message loop instead of the user.
+        _loadSql.Click += async (_, _) =>
+        {
+            try
+            {
+                await LoadSqlCatalogAsync();
+            }
+            catch (OperationCanceledException)
+            {
+                _status.Text = "Operación cancelada.";
+            }
+            catch (Exception error)
+            {
+                _status.Text = "No se pudo continuar.";
+                MessageBox.Show(this, error.Message, "Asistente de exportación", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        };
         _targetCompany.SelectedIndexChanged += (_, _) => BindYears();
 
         LoadDefaultSqlProfile();
@@ -404,8 +421,8 @@ public sealed class ExportWizardForm : Form
 
         SetBusy(true, "Leyendo el ejercicio completo de A3…");
         // The read runs off the UI thread. The token comes from the source just created by
-        // SetBusy, so Cancel can abort it.
-        _package = await Task.Run(() => new A3AnnualPackageBuilder().Build(directory, company, year), Token);
+        // SetBusy, so Cancel stops the wait for it; a read already running finishes unused.
+        _package = await Task.Run(() => new A3AnnualPackageBuilder().Build(directory, company, year), Token).WaitAsync(Token);
         // Replaces any file path chosen earlier with a fresh timestamped default for this company
         // and year.
         SetDefaultFilePath(company, year);
@@ -811,6 +828,7 @@ public sealed class ExportWizardForm : Form
         // the summary.
         _back.Enabled = !_busy && _step > 0 && _step < 3;
         _next.Enabled = !_busy;
+        _loadSql.Enabled = !_busy;
         _next.Text = _step switch
         {
             2 => "Exportar",

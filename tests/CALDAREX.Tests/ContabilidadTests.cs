@@ -1,4 +1,5 @@
 using CALDAREX.Export;
+using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 
 namespace CALDAREX.Tests;
@@ -48,5 +49,56 @@ public class ContabilidadTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new ContaSqlExportService().LoadCatalogAsync(settings));
 
         Assert.StartsWith("No se pudo conectar con Contabilidad (localhost,1, Conta): ", error.Message);
+    }
+
+    /// <summary>
+    /// Drives the wizard on a window thread of its own: Next reads the year, the SQL destination is
+    /// chosen and its connect button pressed with the server field empty. The error must reach the
+    /// user as a message box, which the timer closes, and not leave the click handler.
+    /// </summary>
+    [Fact]
+    public void Wizard_connect_without_a_server_shows_the_error()
+    {
+        static Control? Find(Control root, string text) => root.Text == text
+            ? root
+            : root.Controls.Cast<Control>().Select(child => Find(child, text)).FirstOrDefault(found => found is not null);
+        string? caption = null, status = null;
+        var window = new Thread(() =>
+        {
+            using var wizard = new ExportWizardForm(A3AnnualPackageBuilderTests.WriteYear(), "00001", 2024);
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            var ticks = 0;
+            timer.Tick += (_, _) =>
+            {
+                var message = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Asistente de exportación");
+                if (message is not null)
+                {
+                    caption = message.Text;
+                    status = Find(wizard, "No se pudo continuar.")?.Text;
+                    message.Close();
+                }
+                else if (++ticks == 1)
+                {
+                    ((Button)Find(wizard, "Siguiente >")!).PerformClick();
+                }
+                else if (Find(wizard, "RALSAVAN Contabilidad (SQL Server)") is RadioButton { Checked: false } sql)
+                {
+                    sql.Checked = true;
+                    wizard.BeginInvoke(new Action(((Button)Find(wizard, "Conectar y cargar empresas")!).PerformClick));
+                }
+                else if (caption is not null || ticks >= 50)
+                {
+                    wizard.Close();
+                }
+            };
+            wizard.Shown += (_, _) => timer.Start();
+            Application.Run(wizard);
+        });
+        window.SetApartmentState(ApartmentState.STA);
+
+        window.Start();
+
+        Assert.True(window.Join(TimeSpan.FromSeconds(60)));
+        Assert.Equal(("Asistente de exportación", "No se pudo continuar."), (caption, status));
     }
 }

@@ -46,7 +46,7 @@ public sealed partial class ExcelExportService
         worksheet.Columns[2].ColumnWidth = 70;
         // NumberFormatLocal takes format codes in the user's Excel locale, so separators and date
         // letters follow that locale's conventions.
-        worksheet.Range["B8:B13"].NumberFormatLocal = "#.##0,00";
-        worksheet.Range["B4"].NumberFormatLocal = "dd/mm/aaaa hh:mm";
+        worksheet.Range["B9:B14"].NumberFormatLocal = "#.##0,00";
+        worksheet.Range["B5"].NumberFormatLocal = "dd/mm/aaaa hh:mm";
     }
 }

@@ -117,6 +117,7 @@ public sealed class DataUpdateForm : Form
             // afterwards.
             _finished = true;
             _close.Text = "Cerrar";
+            _close.Enabled = true;
             _detail.Text = $"{Result.EntryCount:N0} asientos y {Result.MovementCount:N0} apuntes disponibles.";
             if (!string.IsNullOrWhiteSpace(Result.BackupPath))
             {
@@ -137,6 +138,7 @@ public sealed class DataUpdateForm : Form
             _phase.Text = "No se pudo actualizar";
             _detail.Text = exception.Message;
             _close.Text = "Cerrar";
+            _close.Enabled = true;
             MessageBox.Show(this, exception.Message, "Actualizar datos", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -149,7 +151,7 @@ public sealed class DataUpdateForm : Form
         {
             _cancellation.Cancel();
             // Disabled so a second click cannot arrive before the cancellation is observed; the
-            // cancel handler re-enables it.
+            // build re-enables it when it ends, cancelled or not.
             _close.Enabled = false;
             return;
         }
