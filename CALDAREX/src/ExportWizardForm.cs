@@ -21,9 +21,9 @@ public sealed class ExportWizardForm : Form
     private readonly RadioButton _access;
     private readonly RadioButton _excel;
     private readonly RadioButton _sql;
-    private readonly TextBox _accessPath;
-    private readonly Button _browseAccess;
-    private readonly GroupBox _accessGroup;
+    private readonly TextBox _filePath;
+    private readonly Button _browseFile;
+    private readonly GroupBox _fileGroup;
     private readonly GroupBox _sqlGroup;
 
     private readonly TextBox _server;
@@ -82,9 +82,9 @@ public sealed class ExportWizardForm : Form
         _access = new RadioButton { Text = "Archivo Microsoft Access (.accdb)", AutoSize = true, Checked = true };
         _excel = new RadioButton { Text = "Libro Microsoft Excel (.xlsx)", AutoSize = true };
         _sql = new RadioButton { Text = "RALSAVAN Contabilidad (SQL Server)", AutoSize = true };
-        _accessPath = new TextBox { Dock = DockStyle.Fill };
-        _browseAccess = new Button { Text = "Examinar…", Width = 100 };
-        _accessGroup = new GroupBox
+        _filePath = new TextBox { Dock = DockStyle.Fill };
+        _browseFile = new Button { Text = "Examinar…", Width = 100 };
+        _fileGroup = new GroupBox
         {
             Text = "Archivo de destino",
             Dock = DockStyle.Top,
@@ -132,7 +132,7 @@ public sealed class ExportWizardForm : Form
         // Keeps the value within the control's range of 1990 to 2099, because NumericUpDown throws
         // when given a value outside it.
         _exercise.Value = Math.Clamp(exercise, (int)_exercise.Minimum, (int)_exercise.Maximum);
-        _accessPath.Text = Path.Combine(
+        _filePath.Text = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             $"A3_{company}_{exercise}_{DateTime.Now:yyyyMMdd_HHmmss}.accdb");
 
@@ -163,7 +163,7 @@ public sealed class ExportWizardForm : Form
         _cancel.Click += (_, _) => CancelOrClose();
         _access.CheckedChanged += (_, _) => ToggleDestination();
         _excel.CheckedChanged += (_, _) => ToggleDestination();
-        _browseAccess.Click += (_, _) => BrowseAccess();
+        _browseFile.Click += (_, _) => BrowseFile();
         _windowsAuthentication.CheckedChanged += (_, _) => ToggleSqlCredentials();
         // Like NextAsync, the handler catches what the connection throws, because an exception that
         // leaves an async event handler reaches the message loop instead of the user.
@@ -257,9 +257,9 @@ public sealed class ExportWizardForm : Form
         };
         choices.Controls.AddRange(new Control[] { _access, _excel, _sql });
         panel.Controls.Add(_sqlGroup);
-        panel.Controls.Add(_accessGroup);
+        panel.Controls.Add(_fileGroup);
         panel.Controls.Add(choices);
-        BuildAccessGroup();
+        BuildFileGroup();
         BuildSqlGroup();
         ToggleDestination();
         return panel;
@@ -290,9 +290,9 @@ public sealed class ExportWizardForm : Form
     /// The group is filled only once. Later visits to the page reuse the same controls, so adding
     /// them again would duplicate the layout.
     /// </summary>
-    private void BuildAccessGroup()
+    private void BuildFileGroup()
     {
-        if (_accessGroup.Controls.Count > 0)
+        if (_fileGroup.Controls.Count > 0)
         {
             return;
         }
@@ -300,13 +300,13 @@ public sealed class ExportWizardForm : Form
         var table = NewTable(2, 1);
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
-        table.Controls.Add(_accessPath, 0, 0);
-        table.Controls.Add(_browseAccess, 1, 0);
-        _accessGroup.Controls.Add(table);
+        table.Controls.Add(_filePath, 0, 0);
+        table.Controls.Add(_browseFile, 1, 0);
+        _fileGroup.Controls.Add(table);
     }
 
     /// <summary>
-    /// Built once for the same reason as the Access group. It then applies the current
+    /// Built once for the same reason as the file group. It then applies the current
     /// authentication state to the credential fields.
     /// </summary>
     private void BuildSqlGroup()
@@ -443,15 +443,15 @@ public sealed class ExportWizardForm : Form
         if (!_sql.Checked)
         {
             var extension = _excel.Checked ? ".xlsx" : ".accdb";
-            if (string.IsNullOrWhiteSpace(_accessPath.Text))
+            if (string.IsNullOrWhiteSpace(_filePath.Text))
             {
                 throw new ArgumentException("Indique el fichero de destino.");
             }
             // Keeps the extension in line with the chosen format, so "x.accdb" becomes "x.xlsx"
             // when Excel is selected, and vice versa.
-            if (!string.Equals(Path.GetExtension(_accessPath.Text), extension, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetExtension(_filePath.Text), extension, StringComparison.OrdinalIgnoreCase))
             {
-                _accessPath.Text = Path.ChangeExtension(_accessPath.Text, extension);
+                _filePath.Text = Path.ChangeExtension(_filePath.Text, extension);
             }
             _preview = null;
             return;
@@ -493,7 +493,7 @@ public sealed class ExportWizardForm : Form
         {
             // Whether the file exists is captured before the dialog and passed to the service,
             // which makes a backup copy only in that case.
-            var exists = File.Exists(_accessPath.Text);
+            var exists = File.Exists(_filePath.Text);
             if (exists && MessageBox.Show(
                     this,
                     "El fichero Access ya existe. Se creará una copia BACKUP y se sustituirá. ¿Continuar?",
@@ -505,7 +505,7 @@ public sealed class ExportWizardForm : Form
             }
 
             SetBusy(true, "Creando y verificando el fichero Access…");
-            var accessResult = await new AccessExportService().ExportAsync(_package, _accessPath.Text, exists, Token);
+            var accessResult = await new AccessExportService().ExportAsync(_package, _filePath.Text, exists, Token);
             _result.Text =
                 $"EXPORTACIÓN ACCESS COMPLETADA{Environment.NewLine}{Environment.NewLine}" +
                 $"Fichero: {accessResult.OutputPath}{Environment.NewLine}" +
@@ -520,7 +520,7 @@ public sealed class ExportWizardForm : Form
         }
         else if (_excel.Checked)
         {
-            var exists = File.Exists(_accessPath.Text);
+            var exists = File.Exists(_filePath.Text);
             if (exists && MessageBox.Show(
                     this,
                     "El libro Excel ya existe. Se creará una copia BACKUP y se sustituirá. ¿Continuar?",
@@ -532,7 +532,7 @@ public sealed class ExportWizardForm : Form
             }
 
             SetBusy(true, "Creando y verificando el libro Excel…");
-            var excelResult = await new ExcelExportService().ExportAsync(_package, _accessPath.Text, exists, Token);
+            var excelResult = await new ExcelExportService().ExportAsync(_package, _filePath.Text, exists, Token);
             _result.Text =
                 $"EXPORTACIÓN EXCEL COMPLETADA{Environment.NewLine}{Environment.NewLine}" +
                 $"Fichero: {excelResult.OutputPath}{Environment.NewLine}" +
@@ -625,14 +625,14 @@ public sealed class ExportWizardForm : Form
         {
             text +=
                 $"DESTINO ACCESS{Environment.NewLine}" +
-                $"  {_accessPath.Text}{Environment.NewLine}" +
+                $"  {_filePath.Text}{Environment.NewLine}" +
                 "  Se incluirán por separado los descuadres reales y los vacíos/incompletos, además de saldos mensuales y consulta por cuenta.";
         }
         else if (_excel.Checked)
         {
             text +=
                 $"DESTINO EXCEL{Environment.NewLine}" +
-                $"  {_accessPath.Text}{Environment.NewLine}" +
+                $"  {_filePath.Text}{Environment.NewLine}" +
                 "  Incluirá resumen, saldos acumulados por cuenta y mes, detalle mensual, cuentas, asientos y apuntes.";
         }
         else if (_targetCompany.SelectedItem is ContaCompany company &&
@@ -744,14 +744,14 @@ public sealed class ExportWizardForm : Form
     /// </summary>
     private void ToggleDestination()
     {
-        _accessGroup.Enabled = !_sql.Checked;
-        _accessGroup.Text = _excel.Checked ? "Libro Excel de destino" : "Base de datos Access de destino";
+        _fileGroup.Enabled = !_sql.Checked;
+        _fileGroup.Text = _excel.Checked ? "Libro Excel de destino" : "Base de datos Access de destino";
         _sqlGroup.Enabled = _sql.Checked;
         // Switches the suggested file extension to match the format, but leaves an empty path
         // empty.
-        if (!_sql.Checked && !string.IsNullOrWhiteSpace(_accessPath.Text))
+        if (!_sql.Checked && !string.IsNullOrWhiteSpace(_filePath.Text))
         {
-            _accessPath.Text = Path.ChangeExtension(_accessPath.Text, _excel.Checked ? ".xlsx" : ".accdb");
+            _filePath.Text = Path.ChangeExtension(_filePath.Text, _excel.Checked ? ".xlsx" : ".accdb");
         }
     }
 
@@ -770,7 +770,7 @@ public sealed class ExportWizardForm : Form
         }
     }
 
-    private void BrowseAccess()
+    private void BrowseFile()
     {
         var excel = _excel.Checked;
         using var dialog = new SaveFileDialog
@@ -778,19 +778,19 @@ public sealed class ExportWizardForm : Form
             Filter = excel ? "Libro de Excel (*.xlsx)|*.xlsx" : "Base de datos Access (*.accdb)|*.accdb",
             DefaultExt = excel ? "xlsx" : "accdb",
             AddExtension = true,
-            FileName = Path.GetFileName(_accessPath.Text),
-            InitialDirectory = Path.GetDirectoryName(_accessPath.Text)
+            FileName = Path.GetFileName(_filePath.Text),
+            InitialDirectory = Path.GetDirectoryName(_filePath.Text)
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
         {
-            _accessPath.Text = dialog.FileName;
+            _filePath.Text = dialog.FileName;
         }
     }
 
     private void SetDefaultFilePath(string company, int year)
     {
         var extension = _excel.Checked ? "xlsx" : "accdb";
-        _accessPath.Text = Path.Combine(
+        _filePath.Text = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             $"A3_{company}_{year}_{DateTime.Now:yyyyMMdd_HHmmss}.{extension}");
     }

@@ -26,18 +26,18 @@ internal static class A3RecordDecoder
         var debitCredit = char.ToUpperInvariant((char)record[60]);
         if (debitCredit is not ('D' or 'H')) { rejectionReason = $"Indicador Debe/Haber no válido: 0x{record[60]:X2}."; return false; }
         if (!TryAmount(record.Slice(61, 14), out var amount)) { rejectionReason = "Importe COBOL no válido."; return false; }
-        var asiento = BinaryPrimitives.ReadUInt32BigEndian(record.Slice(6, 4));
+        var entryReference = BinaryPrimitives.ReadUInt32BigEndian(record.Slice(6, 4));
         var line = BinaryPrimitives.ReadUInt16BigEndian(record.Slice(11, 2));
-        var contra = ReadUInt40BigEndian(record.Slice(75, 5));
-        var code1 = PrintableChar(record[80]);
-        var code2 = PrintableChar(record[81]);
-        var isPassive = char.ToUpperInvariant(PrintableChar(record[82])) is 'S' or 'X';
+        var counterpart = ReadUInt40BigEndian(record.Slice(75, 5));
+        var entryType = PrintableChar(record[80]);
+        var sourceApplication = PrintableChar(record[81]);
+        var reconciled = char.ToUpperInvariant(PrintableChar(record[82])) is 'S' or 'X';
         // requestedAccountDigits must be between 0 and 12, because the account string is always 12
         // digits; a larger value throws.
         var requestedAccount = requestedAccountDigits is null ? account : account[..requestedAccountDigits.Value];
         // The amount is stored as an absolute value, so the sign is carried only by the 'D'/'H'
         // flag.
-        movement = new A3Movement(date, asiento, line, requestedAccount, ReadText(record.Slice(15, 30)), ReadText(record.Slice(45, 10)), debitCredit, decimal.Abs(amount), contra.ToString("D12", CultureInfo.InvariantCulture), code1, code2, isPassive, sourceFile)
+        movement = new A3Movement(date, entryReference, line, requestedAccount, ReadText(record.Slice(15, 30)), ReadText(record.Slice(45, 10)), debitCredit, decimal.Abs(amount), counterpart.ToString("D12", CultureInfo.InvariantCulture), entryType, sourceApplication, reconciled, sourceFile)
         {
             StoredAccount = account,
             LineType = record[10],
