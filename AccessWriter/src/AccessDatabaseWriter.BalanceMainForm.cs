@@ -115,8 +115,8 @@ internal static partial class AccessDatabaseWriter
 
             string formName = (string)form.Name;
             doCmd = access.DoCmd;
-            // The form is saved and closed (acForm = 2, acSaveNo = 1 on close, since it was just
-            // saved) before renaming, because Access cannot rename an object that is open. The
+            // The form is saved and closed (acForm = 2, acSaveYes = 1 on close, which finds nothing
+            // left to save) before renaming, because Access cannot rename an object that is open. The
             // name given at creation is captured first so the save and rename both refer to it.
             doCmd.Save(2, formName);            doCmd.Close(2, formName, 1);
             // The form is created under a default name and renamed here to the fixed name other

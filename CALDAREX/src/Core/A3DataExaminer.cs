@@ -210,7 +210,7 @@ public sealed class A3DataExaminer
                 // The counter rises as soon as the file opens, so short files count as validated
                 // even though they only produce a diagnostic.
                 validatedMovementFiles++;
-                if (input.Length < 128)
+                if (input.Length < A3RecordDecoder.HeaderSize)
                 {
                     diagnostics.Add($"{filePath}: fichero demasiado corto ({input.Length} bytes).");
                     continue;
@@ -219,8 +219,8 @@ public sealed class A3DataExaminer
                 // Consulta.buscarEjercicios salta sólo este bloque inicial. No
                 // existe un registro de fin: la lectura se detiene en el primer
                 // registro incompleto, igual que OperacionesDatos.lecturaOperaciones.
-                input.Position = 128;
-                var record = new byte[132];
+                input.Position = A3RecordDecoder.HeaderSize;
+                var record = new byte[A3RecordDecoder.RecordSize];
                 int records = 0;
 
                 while (ReadRecord(input, record))

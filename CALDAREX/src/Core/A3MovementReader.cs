@@ -62,7 +62,7 @@ public sealed class A3MovementReader
             }
             filesRead++;
 
-            if (data.Length < 128)
+            if (data.Length < A3RecordDecoder.HeaderSize)
             {
                 diagnostics.Add($"{suffix}: fichero demasiado corto ({data.Length} bytes).");
                 continue;
@@ -71,8 +71,8 @@ public sealed class A3MovementReader
             // For example, 128 + 2 * 132 + 5 = 397 bytes gives two records and five trailing
             // bytes; the trailing bytes are reported and never decoded.
             int claimedRecords = Math.DivRem(
-                data.Length - 128,
-                132,
+                data.Length - A3RecordDecoder.HeaderSize,
+                A3RecordDecoder.RecordSize,
                 out int trailing);
 
             physicalRecords += claimedRecords;
@@ -85,8 +85,8 @@ public sealed class A3MovementReader
             int selectedInFile = 0;
             for (int index = 0; index < claimedRecords; index++)
             {
-                int offset = 128 + index * 132;
-                ReadOnlySpan<byte> encoded = data.AsSpan(offset, 132);
+                int offset = A3RecordDecoder.HeaderSize + index * A3RecordDecoder.RecordSize;
+                ReadOnlySpan<byte> encoded = data.AsSpan(offset, A3RecordDecoder.RecordSize);
 
                 // Only the high nibble of the first byte marks the state: 0x20 counts as deleted,
                 // 0x40 is decoded, and any other value is skipped without being counted.

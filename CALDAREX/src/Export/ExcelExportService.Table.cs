@@ -6,9 +6,8 @@ public sealed partial class ExcelExportService
     /// Writes headers and rows to the sheet in a single block assignment. Each row must have at
     /// least headers.Count values; extra values are ignored.
     /// </summary>
-    private static void WriteTable(dynamic sheetObject, IReadOnlyList<string> headers, IReadOnlyList<object?[]> rows)
+    private static void WriteTable(dynamic sheet, IReadOnlyList<string> headers, IReadOnlyList<object?[]> rows)
     {
-        dynamic sheet = sheetObject;
         var data = new object?[rows.Count + 1, headers.Count];
         for (var c = 0; c < headers.Count; c++)
         {

@@ -213,21 +213,21 @@ public sealed class MovementExcelExportService
                 ((dynamic)headerRange).Interior.Color = 0x00D9D9D9;
                 ((dynamic)headerRange).AutoFilter();
 
-                ((dynamic)((dynamic)worksheet).Columns[1]).NumberFormatLocal = "dd/mm/aaaa";
-                ((dynamic)((dynamic)worksheet).Columns[2]).NumberFormat = "0";
-                ((dynamic)((dynamic)worksheet).Columns[5]).NumberFormat = "@";
-                ((dynamic)((dynamic)worksheet).Columns[10]).NumberFormat = "@";
-                ((dynamic)((dynamic)worksheet).Columns[8]).NumberFormatLocal = "#.##0,00";
-                ((dynamic)((dynamic)worksheet).Columns[9]).NumberFormatLocal = "#.##0,00";
+                ((dynamic)worksheet).Columns[1].NumberFormatLocal = "dd/mm/aaaa";
+                ((dynamic)worksheet).Columns[2].NumberFormat = "0";
+                ((dynamic)worksheet).Columns[5].NumberFormat = "@";
+                ((dynamic)worksheet).Columns[10].NumberFormat = "@";
+                ((dynamic)worksheet).Columns[8].NumberFormatLocal = "#.##0,00";
+                ((dynamic)worksheet).Columns[9].NumberFormatLocal = "#.##0,00";
 
-                ((dynamic)((dynamic)worksheet).Columns).AutoFit();
-                ((dynamic)((dynamic)worksheet).Columns[6]).ColumnWidth = 42;
-                ((dynamic)((dynamic)worksheet).Columns[7]).ColumnWidth = 18;
-                ((dynamic)((dynamic)worksheet).Columns[14]).ColumnWidth = 24;
+                ((dynamic)worksheet).Columns.AutoFit();
+                ((dynamic)worksheet).Columns[6].ColumnWidth = 42;
+                ((dynamic)worksheet).Columns[7].ColumnWidth = 18;
+                ((dynamic)worksheet).Columns[14].ColumnWidth = 24;
 
                 ((dynamic)worksheet).Activate();
-                ((dynamic)((dynamic)application).ActiveWindow).SplitRow = 1;
-                ((dynamic)((dynamic)application).ActiveWindow).FreezePanes = true;
+                ((dynamic)application).ActiveWindow.SplitRow = 1;
+                ((dynamic)application).ActiveWindow.FreezePanes = true;
             }
             finally
             {
