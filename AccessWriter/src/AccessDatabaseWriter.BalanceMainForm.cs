@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Text.Json;
 
 internal static partial class AccessDatabaseWriter
 {

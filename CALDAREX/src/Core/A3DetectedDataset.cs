@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace CALDAREX.Core;
 
 public sealed record A3DetectedDataset(

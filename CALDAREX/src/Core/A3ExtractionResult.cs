@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace CALDAREX.Core;
 
 public sealed class A3ExtractionResult

@@ -1,5 +1,3 @@
-using CALDAREX.Core;
-
 namespace CALDAREX.Core;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Data;
-using CALDAREX.Core;
-
 namespace CALDAREX.Export;
 
 public sealed partial class ExcelExportService

@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace CALDAREX.Export;
 
 public sealed partial class ExcelExportService

@@ -1,6 +1,3 @@
-using Microsoft.Data.Sqlite;
-using System.Text.Json;
-
 namespace CALDAREX.Viewer;
 
 public sealed record ViewerMetadata(

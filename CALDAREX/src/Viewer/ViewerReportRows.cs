@@ -1,5 +1,3 @@
-using Microsoft.Data.SqlClient;
-
 namespace CALDAREX.Viewer;
 
 /// <summary>
